@@ -1,0 +1,5 @@
+using System.Resources;
+using Vallarex.Arca.PercEng;
+using Vallarex.Arca.BLS;
+
+[assembly: AssemblySqlClrSafe(true)]
