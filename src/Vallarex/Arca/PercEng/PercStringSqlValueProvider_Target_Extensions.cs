@@ -1,5 +1,5 @@
 using Vallarex.Arca.BLS.Shared.Extensions;
-using Vallarex.Arca.PercEng.PercStr.Evaluator;
+using static Vallarex.Arca.PercEng.PercStr.Evaluator;
 
 namespace Vallarex.Arca.PercEng {
     /// <summary>
@@ -7,15 +7,15 @@ namespace Vallarex.Arca.PercEng {
     /// same commission-line test.
     /// </summary>
     public static class PercStringSqlValueProvider_Target_Extensions {
-        public static Mode ToMode(this PercStringSqlValueProvider.Target evalMode) {
+        public static Mode ToMode(this PercStrSymbValueProvider.Target evalMode) {
             // Only the two commission-line targets use normal arithmetic; every other target,
             // including any new one, falls to cumulative decrement.
-            return evalMode.IsIn( PercStringSqlValueProvider.Target.RigaProvvigione1, PercStringSqlValueProvider.Target.RigaProvvigione2 )
+            return evalMode.IsIn( PercStrSymbValueProvider.Target.RigaProvvigione1, PercStrSymbValueProvider.Target.RigaProvvigione2 )
                             ? Mode.NormalArithmetic
                             : Mode.CumulativeDecrement;
         }
-        public static string ToColName( this PercStringSqlValueProvider.Target evalMode ) {
-            return evalMode.IsIn( PercStringSqlValueProvider.Target.RigaProvvigione1, PercStringSqlValueProvider.Target.RigaProvvigione2 )
+        public static string ToColName( this PercStrSymbValueProvider.Target evalMode ) {
+            return evalMode.IsIn( PercStrSymbValueProvider.Target.RigaProvvigione1, PercStrSymbValueProvider.Target.RigaProvvigione2 )
                           ? "Provvigione"
                           : "Sconto";
         }

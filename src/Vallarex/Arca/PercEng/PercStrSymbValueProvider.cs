@@ -16,7 +16,7 @@ namespace Vallarex.Arca.PercEng
 	/// read lazily from the column chosen by the target, so a variable nobody asks for never
 	/// queries the database.
 	/// </summary>
-	public class SqlValueProvider4DO : IValueProvider
+	public class PercStrSymbValueProvider : IValueProvider
 	{
 
 		#region Supporto: Enum VarNames
@@ -30,7 +30,9 @@ namespace Vallarex.Arca.PercEng
 			TestaSconto,
 			RigaSconto,
 			RigaProvvigione1,
-			RigaProvvigione2
+			RigaProvvigione2,
+			SconRig_VenditeAlBancoBase,
+			SconRig_VenditeAlBancoAdvanced
 		}
 
 
@@ -156,6 +158,7 @@ namespace Vallarex.Arca.PercEng
 		public int? Id_LSArticolo { get; private set; }
 		public int? Id_LSScaglione { get; }
 		public string Cd_DOSottoCommessa { get; }
+		public string Cd_VbCliente { get; }
 
 		/// <summary>
 		/// These customer group and class codes are filled as a side effect of evaluating the
@@ -197,7 +200,7 @@ namespace Vallarex.Arca.PercEng
 		/// Blank or whitespace codes are normalised to null, so lookups treat them as absent.
 		/// Sconto and provvigione1 are passed through as literal values, not looked up.
 		/// </summary>
-		public SqlValueProvider4DO(Target evalTarget, bool usePromozioni
+		public PercStrSymbValueProvider(Target evalTarget, bool usePromozioni
 						, string cdDO = null
 						, string cdCF = null
 						, DateTime? dataPromozione = null
@@ -209,9 +212,10 @@ namespace Vallarex.Arca.PercEng
 						, string cdDOSottoCommessa = null
 						, string sconto = null
 						, string provvigione1 = null
+						, string cdVbCliente = null
 			) {
 			this.EvalMode = evalTarget;
-			this.colName = SqlValueProvider4DO_Target_Extensions.ToColName(evalTarget);
+			this.colName = PercStringSqlValueProvider_Target_Extensions.ToColName(evalTarget);
 			this.usePromo = usePromozioni;
 			this.Cd_DO = cdDO.NullIfWhiteSpace();
 			this.Cd_CF = cdCF.NullIfWhiteSpace();
@@ -225,6 +229,7 @@ namespace Vallarex.Arca.PercEng
 			this.Id_LSArticolo = idLSArticolo;
 			this.Id_LSScaglione = idLSScaglione;
 			this.Cd_DOSottoCommessa = cdDOSottoCommessa.NullIfWhiteSpace();
+			this.Cd_VbCliente = cdVbCliente.NullIfWhiteSpace();
 
 			#region Hydratazione di values
 
