@@ -121,7 +121,8 @@ def prelogin_reply():
 
 
 def login_reply():
-    envchange = bytes.fromhex('E30B00070509 04D0003400'.replace(' ', ''))
+    change = bytes([7, 5]) + COLLATION + b'\x00'   # SQL collation: new value, empty old value
+    envchange = struct.pack('<BH', 0xE3, len(change)) + change
     ack = b'\x01' + bytes.fromhex('74000004') + b_varchar('Microsoft SQL Server') + bytes([15, 0, 0x07, 0xD0])
     return envchange + struct.pack('<BH', 0xAD, len(ack)) + ack + done(0)
 
