@@ -23,7 +23,7 @@ namespace Vallarex.Arca.PercEng.Tests
         {
             Assert.Equal("MAX(Cliente, 5.5) - Articolo", SqlClrRoutines.DoRig_ScontoProvv_Normalize("max(cliente,((05.50)))+ -ARTICOLO +", 1));
             Assert.Equal("IIF(!ISEMPTY(Cliente), Cliente | 3, Documento)", SqlClrRoutines.DoTes_Sconto_Normalize("iif(!!!isempty(cliente),(cliente|3),coalesce(documento))"));
-            Assert.Equal("ListinoScaglione + (2 - Cliente)", SqlClrRoutines.VBSconR_Sconto_Normalize("listinoscaglione+(-2-cliente)", 2));
+            Assert.Equal("ListinoScaglione + (-2 - Cliente)", SqlClrRoutines.VBSconR_Sconto_Normalize("listinoscaglione+(-2-cliente)", 2));
         }
 
         [Fact]
@@ -40,10 +40,12 @@ namespace Vallarex.Arca.PercEng.Tests
         [Fact]
         public void NormalizedTextParsesAgainToTheSameFormula()
         {
-            var normalized = SqlClrRoutines.DoRig_ScontoProvv_Normalize("iif(sconto<>0,min(sconto,-(provvigione1|2),3.),-1)", 3);
+            var formula = "iif(sconto<>0,min(sconto,-(provvigione1|2),3.),-1) + (-sconto+provvigione1)";
+            var normalized = SqlClrRoutines.DoRig_ScontoProvv_Normalize(formula, 3);
 
-            Assert.Equal("IIF(Sconto <> 0, MIN(Sconto, -(Provvigione1 | 2), 3.0), -1)", normalized);
+            Assert.Equal("IIF(Sconto <> 0, MIN(Sconto, -(Provvigione1 | 2), 3.0), -1) + (-Sconto + Provvigione1)", normalized);
             Assert.Equal(normalized, SqlClrRoutines.DoRig_ScontoProvv_Normalize(normalized, 3));
+            Assert.Equal(evaluate(normalized, sconto: "10", provvigione1: "4"), evaluate(formula.Replace("sconto", "Sconto").Replace("provvigione1", "Provvigione1"), sconto: "10", provvigione1: "4"));
         }
 
         [Fact]

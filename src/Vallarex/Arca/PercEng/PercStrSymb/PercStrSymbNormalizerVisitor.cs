@@ -91,8 +91,8 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
             if (inner is DecimalContext dec) return Visit(dec);
             if (inner is IntegerContext num) return Visit(num);
 
-            // Leading signs inside kept parentheses are dropped.
-            return $"({Visit(removeParentesis(inner)).TrimStart('+', '-')})";
+            // A leading "+" inside kept parentheses is dropped; a "-" negates, so it stays.
+            return $"({Visit(removeParentesis(inner)).TrimStart('+')})";
         }
 
         public override string VisitMinFn(MinFnContext context)
