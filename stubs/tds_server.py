@@ -12,8 +12,7 @@ encryption), LOGIN7 (credentials ignored), SQL_BATCH, RPC sp_executesql and ATTE
 The SQL really runs on SQLite, after a few rewrites of the T-SQL the project's queries use:
   Select Top n ...             -> Select ... LIMIT n
   DateDiff(day, a, b)          -> whole days from a to b
-  Convert(Bit, x)              -> (CASE WHEN (x) THEN 1 ELSE 0 END); Convert(t, x) -> CAST(x AS t)
-  N'text'                      -> 'text'
+  Convert(Bit, x)              -> (CASE WHEN (x) THEN 1 ELSE 0 END)
   DoRig_Defaults_PrezzoLS(...) -> a subquery over LSRevisione/LSArticolo/LSScaglione
   Power(a, b)                  -> registered function (int when both arguments are ints)
 DATETIME parameters are stored as TEXT 'YYYY-MM-DDTHH:MM:SS.fff'; decimals as int when integral,
@@ -141,7 +140,7 @@ def result_tokens(description, rows):
         elif values and all(isinstance(v, (int, float)) for v in values):
             kinds.append('float')
         else:
-            strs = [v.hex() if isinstance(v, bytes) else str(v) for v in values]
+            strs = [str(v) for v in values]
             kinds.append('max' if any(utf16_units(s) > 4000 for s in strs) else 'str')
     out = bytearray(struct.pack('<BH', 0x81, len(description)))
     for (name, *_), kind in zip(description, kinds):
@@ -157,7 +156,7 @@ def result_tokens(description, rows):
             elif kind == 'float':
                 out += b'\x00' if v is None else b'\x08' + struct.pack('<d', float(v))
             else:
-                data = None if v is None else (v.hex() if isinstance(v, bytes) else str(v)).encode('utf-16-le')
+                data = None if v is None else str(v).encode('utf-16-le')
                 if kind == 'str':
                     out += b'\xFF\xFF' if data is None else struct.pack('<H', len(data)) + data
                 elif data is None:
@@ -209,36 +208,30 @@ def read_param(r):
     name = r.take(r.unpack('B') * 2).decode('utf-16-le')
     r.unpack('B')                              # status flags
     t = r.unpack('B')
-    if t in (0xE7, 0xA7, 0xEF, 0xAF, 0xA5, 0xAD):   # (n)varchar, (n)char, varbinary, binary
+    if t == 0xE7:                              # nvarchar
         maxlen = r.unpack('H')
-        if t not in (0xA5, 0xAD):
-            r.take(5)
+        r.take(5)
         if maxlen == 0xFFFF:
             raw = r.plp()
         else:
             n = r.unpack('H')
             raw = None if n == 0xFFFF else r.take(n)
-    elif t in (0x63, 0x23, 0x22):              # ntext, text, image: 4-byte lengths
+    elif t == 0x63:                            # ntext: 4-byte lengths
         r.unpack('I')
-        if t != 0x22:
-            r.take(5)
+        r.take(5)
         n = r.unpack('I')
         raw = None if n == 0xFFFFFFFF else r.take(n)
-    elif t in (0x26, 0x6D, 0x68, 0x6F, 0x6C, 0x6A):
+    elif t in (0x26, 0x6D, 0x68, 0x6F, 0x6C):
         r.unpack('B')
-        precision_scale = r.take(2) if t in (0x6C, 0x6A) else None
+        precision_scale = r.take(2) if t == 0x6C else None
         n = r.unpack('B')
         raw = r.take(n) if n else None
     else:
         raise ValueError('unsupported parameter type 0x%02X for %s' % (t, name or '(unnamed)'))
     if raw is None:
         return name, None
-    if t in (0xE7, 0xEF, 0x63):
+    if t in (0xE7, 0x63):
         return name, raw.decode('utf-16-le')
-    if t in (0xA7, 0xAF, 0x23):
-        return name, raw.decode('cp1252')
-    if t in (0xA5, 0xAD, 0x22):
-        return name, bytes(raw)
     if t == 0x26:
         return name, int.from_bytes(raw, 'little', signed=len(raw) > 1)
     if t == 0x6D:
@@ -246,9 +239,6 @@ def read_param(r):
     if t == 0x68:
         return name, 1 if raw[0] else 0
     if t == 0x6F:
-        if len(raw) == 4:                       # smalldatetime: days, minutes
-            days, minutes = struct.unpack('<HH', raw)
-            return name, datetime_text(days, minutes * 60 * 300)
         return name, datetime_text(*struct.unpack('<iI', raw))
     value = decimal.Decimal(int.from_bytes(raw[1:], 'little')).scaleb(-precision_scale[1])
     value = value if raw[0] else -value
@@ -340,11 +330,10 @@ def datediff(args):
 
 
 def convert(args):
-    if len(args) not in (2, 3):
-        raise ValueError('Convert expects 2 or 3 arguments, got %d' % len(args))
-    if args[0].lower() == 'bit':
-        return '(CASE WHEN (%s) THEN 1 ELSE 0 END)' % args[1]
-    return 'CAST((%s) AS %s)' % (args[1], args[0])
+    target, value = expect('Convert', args, 2)
+    if target.lower() != 'bit':
+        raise ValueError('Convert to %s is not supported (only Bit)' % target)
+    return '(CASE WHEN (%s) THEN 1 ELSE 0 END)' % value
 
 
 def prezzo_ls(args):
@@ -365,7 +354,6 @@ TOP = re.compile(r'^(\s*select\s+)top\s*(?:\(\s*(\d+)\s*\)|(\d+))\s', re.I)
 
 
 def rewrite(sql):
-    sql = re.sub(r"\bN'", lambda m: m.group(0) if in_string(sql, m.start()) else "'", sql, flags=re.I)
     sql = rewrite_calls(sql, 'DoRig_Defaults_PrezzoLS', prezzo_ls)
     sql = rewrite_calls(sql, 'DateDiff', datediff)
     sql = rewrite_calls(sql, 'Convert', convert)

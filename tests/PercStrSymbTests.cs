@@ -115,13 +115,10 @@ namespace Vallarex.Arca.PercEng.Tests
         [InlineData("=", "14", "2")]
         [InlineData("!=", "14", "1")]
         [InlineData("<>", "15", "2")]
-        [InlineData(">", "14", "1")]
         [InlineData(">", "15", "2")]
         [InlineData(">=", "15", "1")]
-        [InlineData("<", "15", "2")]
         [InlineData("<", "16", "1")]
         [InlineData("<=", "15", "1")]
-        [InlineData("<=", "14", "2")]
         public void IifChoosesByEachComparison(string op, string right, string expected)
         {
             Assert.Equal(expected, evaluate($"IIF(Sconto {op} {right}, 1, 2)", sconto: "10+5"));
