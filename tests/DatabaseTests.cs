@@ -109,6 +109,13 @@ namespace Vallarex.Arca.PercEng.Tests
         }
 
         [Fact]
+        public void AQuotedOrUnknownCodeFindsNoRow()
+        {
+            Assert.Equal("", SqlClrRoutines.DoRig_ScontoProvv_Evaluate(1, "DR", "O'Neil", March15).Value);
+            Assert.Equal("", SqlClrRoutines.DoRig_ScontoProvv_Evaluate(1, "XX", "C001", March15).Value);
+        }
+
+        [Fact]
         public void TheHeaderTargetRefusesAnItemVariable()
         {
             Assert.Equal("-0.000000", SqlClrRoutines.DoTes_Sconto_Evaluate("DG", "C001").Value);
