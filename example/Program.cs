@@ -42,7 +42,7 @@ namespace Example
             try
             {
                 var result = method.Invoke(null, values);
-                Console.WriteLine(result is INullable nullable && nullable.IsNull ? "NULL" : Convert.ToString(result, CultureInfo.InvariantCulture));
+                Console.WriteLine(result == null || result is INullable nullable && nullable.IsNull ? "NULL" : Convert.ToString(result, CultureInfo.InvariantCulture));
                 return 0;
             }
             catch (TargetInvocationException e)
