@@ -69,7 +69,9 @@ namespace Vallarex.Arca.PercEng.Tests
         [Fact]
         public void DoTesScontoEvaluateReadsTheHeaderFormula()
         {
-            Assert.Equal("3+2", SqlClrRoutines.DoTes_Sconto_Evaluate("DR", "C001", cdPG: "PG1").Value);
+            // More calls than the pool holds: each one gives its connections back.
+            for (var call = 0; call < 10; call++)
+                Assert.Equal("3+2", SqlClrRoutines.DoTes_Sconto_Evaluate("DR", "C001", cdPG: "PG1").Value);
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace Vallarex.Arca.PercEng
 	/// read lazily from the column chosen by the target, so a variable nobody asks for never
 	/// queries the database.
 	/// </summary>
-	public class PercStrSymbValueProvider : IValueProvider
+	public class PercStrSymbValueProvider : IValueProvider, IDisposable
 	{
 
 		#region Supporto: Enum VarNames
@@ -127,7 +127,7 @@ namespace Vallarex.Arca.PercEng
 		private readonly VarNames[] validVars4ScontoCassa = new VarNames[] { VarNames.Cliente, VarNames.ClienteFamiglia, VarNames.ClienteGruppo, VarNames.ClienteSottoGruppo, VarNames.ClienteCategoria, VarNames.ClienteClasse, VarNames.ClienteSottoClasse, VarNames.Agente1, VarNames.Agente2, VarNames.Pagamento, VarNames.Documento };
 		/// <summary>
 		/// The connection opens on the first query, so a provider whose requested variables need no
-		/// lookup never opens one.
+		/// lookup never opens one. Dispose closes it.
 		/// </summary>
 		private readonly SimpleLazy<SqlConnection> sqlConn = new SimpleLazy<SqlConnection>(() => BLS.Shared.Extensions.SqlConnectionHelper.CreateAndOpenSqlConnection());
 
@@ -509,7 +509,7 @@ namespace Vallarex.Arca.PercEng
 
 			// Group-to-group promotions. The item level is fixed by which item columns are null,
 			// and "ClienteTutti" means all customer group columns are null.
-			values[VarNames.ArticoloFamiglia_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value;  if (Cd_ARGruppo1 != null) { return sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.ArticoloFamiglia_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value;  if (Cd_ARGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -523,7 +523,7 @@ namespace Vallarex.Arca.PercEng
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
 			// Both Articolo and Cliente are read so that item and customer group codes are
 			// populated before the query is built.
-			values[VarNames.ArticoloFamiglia_ClienteFamiglia]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != null && Cd_CFGruppo1 != null) { return sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.ArticoloFamiglia_ClienteFamiglia]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -535,7 +535,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloFamiglia_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != null && Cd_CFGruppo2 != null) { return sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.ArticoloFamiglia_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -547,7 +547,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloFamiglia_ClienteSottogruppo]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != null && Cd_CFGruppo3 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloFamiglia_ClienteSottogruppo]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -560,7 +560,7 @@ namespace Vallarex.Arca.PercEng
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
 
-			values[VarNames.ArticoloGruppo_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; if (Cd_ARGruppo2 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; if (Cd_ARGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -572,7 +572,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloGruppo_ClienteFamiglia]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo2 != null && Cd_CFGruppo1 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteFamiglia]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo2 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -584,7 +584,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloGruppo_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value;  var temp2 = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != null && Cd_CFGruppo2 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value;  var temp2 = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -596,7 +596,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloGruppo_ClienteSottogruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != null && Cd_CFGruppo3 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteSottogruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -609,7 +609,7 @@ namespace Vallarex.Arca.PercEng
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
 
-			values[VarNames.ArticoloSottogruppo_ClienteTutti]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; if (Cd_ARGruppo3 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteTutti]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; if (Cd_ARGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -621,7 +621,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloSottogruppo_ClienteFamiglia]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != null && Cd_CFGruppo1 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteFamiglia]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -633,7 +633,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloSottogruppo_ClienteGruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != null && Cd_CFGruppo2 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteGruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -645,7 +645,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloSottogruppo_ClienteSottogruppo] = new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != null && Cd_CFGruppo3 != null) { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteSottogruppo] = new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -664,6 +664,11 @@ namespace Vallarex.Arca.PercEng
 		#endregion Costruttore
 
 		#region Metodi
+
+		public void Dispose() {
+			if (sqlConn.IsValueCreated)
+				sqlConn.Value.Dispose();
+		}
 
 		/// <summary>
 		/// Names are matched case-sensitively here, unlike ProperCase. An unknown name, or one not

@@ -14,6 +14,8 @@ namespace Vallarex.Arca.BLS.PercEng {
             this.factory = factory;
         }
 
+        public bool IsValueCreated => computed;
+
         public T Value {
             get {
                 if (!computed) {

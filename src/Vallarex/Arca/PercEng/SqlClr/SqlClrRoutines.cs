@@ -41,7 +41,7 @@ namespace Vallarex.Arca.PercEng.SqlClr {
 			if (string.IsNullOrWhiteSpace(expression))
 				return "";
 
-			var valueProvider = new PercStrSymbValueProvider(targetMode, usePromozioni, cdDO, cdCF, dataPromo, cdAgente1, cdAgente2, cdPG, cdAR, idLSArticolo, idLSScaglione, cdDOSottoCommessa, sconto, provvigione1, cdVbCliente);
+			using var valueProvider = new PercStrSymbValueProvider(targetMode, usePromozioni, cdDO, cdCF, dataPromo, cdAgente1, cdAgente2, cdPG, cdAR, idLSArticolo, idLSScaglione, cdDOSottoCommessa, sconto, provvigione1, cdVbCliente);
 			var evaluatorMode  = new Evaluator(targetMode.ToMode());
 			var evaluator      = new PercStrSymb.Evaluator(valueProvider, evaluatorMode);
 
