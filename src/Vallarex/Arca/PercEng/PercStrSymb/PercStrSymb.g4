@@ -37,7 +37,6 @@ signs
     : ('+' | '-')+
     ;
 
-// The token order fixes ID = 24, INT = 25 and DEC = 26, as PercStrSymbNormalizerVisitor expects.
 LPAREN   : '(' ;
 RPAREN   : ')' ;
 COMMA    : ',' ;

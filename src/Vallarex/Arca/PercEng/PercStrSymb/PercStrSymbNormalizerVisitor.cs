@@ -18,14 +18,6 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
     internal class PercStrSymbNormalizerVisitor
         : PercStrSymbBaseVisitor<string>
     {
-        /// <summary>
-        /// These must match the token types generated for the lexer; a grammar change that
-        /// renumbers tokens breaks identifier and number normalization.
-        /// </summary>
-        private const int IdTokenType = 24;
-        private const int IntTokenType = 25;
-        private const int DecTokenType = 26;
-
         private readonly IValueProvider valueProvider;
         private readonly bool useLastSignWins;
 
@@ -156,7 +148,7 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
 
             switch (node.Symbol.Type)
             {
-                case IdTokenType:
+                case ID:
                     try
                     {
                         return valueProvider.ProperCase(text);
@@ -169,10 +161,10 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
                         throw new SyntaxErrorException(node.Symbol, e.Message);
                     }
 
-                case IntTokenType:
+                case INT:
                     return NumberNormalizer.NormalizeInteger(text);
 
-                case DecTokenType:
+                case DEC:
                     return NumberNormalizer.NormalizeDecimal(text);
 
                 default:
