@@ -155,18 +155,18 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
             if (result.Length == 1)
                 return result[0];
 
-            var minIndex = 0;
+            var maxIndex = 0;
 
             for (int i = 1; i < result.Length; i++)
             {
-                if (this.exprComparer.CompareGt(result[i], result[minIndex]))
+                if (this.exprComparer.CompareGt(result[i], result[maxIndex]))
                 {
-                    minIndex = i;
+                    maxIndex = i;
                 }
             }
 
 
-            return result[minIndex];
+            return result[maxIndex];
         }
 
         public override string VisitIifFn(IifFnContext context)

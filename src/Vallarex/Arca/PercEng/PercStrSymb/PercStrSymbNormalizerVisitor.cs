@@ -89,17 +89,17 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
 
         public override string VisitMinFn(MinFnContext context)
         {
-            return MinMaxColaesce("MIN", context.expr());
+            return MinMaxCoalesce("MIN", context.expr());
         }
 
         public override string VisitMaxFn(MaxFnContext context)
         {
-            return MinMaxColaesce("MAX", context.expr());
+            return MinMaxCoalesce("MAX", context.expr());
         }
 
         public override string VisitCoalesceFn(CoalesceFnContext context)
         {
-            return MinMaxColaesce("COALESCE", context.expr());
+            return MinMaxCoalesce("COALESCE", context.expr());
         }
 
         public override string VisitIifFn(IifFnContext context)
@@ -179,7 +179,7 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
             return expr;
         }
 
-        string MinMaxColaesce(string functionName, ExprContext[] exprs)
+        string MinMaxCoalesce(string functionName, ExprContext[] exprs)
         {
             // A single-argument MIN, MAX or COALESCE renders as its bare argument without the
             // function wrapper.

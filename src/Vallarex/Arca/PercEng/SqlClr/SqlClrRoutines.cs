@@ -42,8 +42,8 @@ namespace Vallarex.Arca.PercEng.SqlClr {
 				return "";
 
 			using var valueProvider = new PercStrSymbValueProvider(targetMode, usePromozioni, cdDO, cdCF, dataPromo, cdAgente1, cdAgente2, cdPG, cdAR, idLSArticolo, idLSScaglione, cdDOSottoCommessa, sconto, provvigione1, cdVbCliente);
-			var evaluatorMode  = new Evaluator(targetMode.ToMode());
-			var evaluator      = new PercStrSymb.Evaluator(valueProvider, evaluatorMode);
+			var exprComparer   = new Evaluator(targetMode.ToMode());
+			var evaluator      = new PercStrSymb.Evaluator(valueProvider, exprComparer);
 
 			return evaluator.Evaluate(expression, true);
 
@@ -64,8 +64,8 @@ namespace Vallarex.Arca.PercEng.SqlClr {
 				return (null, expressionMaxLength);
 
 			var     valueProvider = new PercStrSymbValueProvider(targetMode, usePromozioni);
-			var     evaluatorMode = new Evaluator(targetMode.ToMode());
-			var     evaluator     = new PercStrSymb.Evaluator(valueProvider, evaluatorMode);
+			var     exprComparer  = new Evaluator(targetMode.ToMode());
+			var     evaluator     = new PercStrSymb.Evaluator(valueProvider, exprComparer);
 			string  normalized    = evaluator.Normalize(expression);
 
 			return (normalized, expressionMaxLength);
@@ -146,12 +146,12 @@ namespace Vallarex.Arca.PercEng.SqlClr {
 
 			SqlContext.Pipe.SendResultsStart(record);
 
-			var   synax = ex as SyntaxErrorException;
-			if (synax != null) {
+			var   synEx = ex as SyntaxErrorException;
+			if (synEx != null) {
 
-				for (int i = 0; i < synax.Errors.Count; i++) {
+				for (int i = 0; i < synEx.Errors.Count; i++) {
 
-					ParseError error = synax.Errors[i];
+					ParseError error = synEx.Errors[i];
 
 					// ErrorIndex is 1-based. It follows the order of the parser's error list.
 					record.SetInt32(0, i + 1);
@@ -566,7 +566,7 @@ namespace Vallarex.Arca.PercEng.SqlClr {
 		static readonly Evaluator 
 				evaluatorSconto               = new Evaluator(Evaluator.Mode.CumulativeDecrement),
 				evaluatorProvvigione          = new Evaluator(Evaluator.Mode.NormalArithmetic),
-				evaluatorCumulativeIncrementc = new Evaluator(Evaluator.Mode.CumulativeIncrement),
+				evaluatorCumulativeIncrement  = new Evaluator(Evaluator.Mode.CumulativeIncrement),
 				evaluator1                    = new Evaluator(Evaluator.Mode.CumulativeDecrement);
 
 		[Microsoft.SqlServer.Server.SqlFunction(
@@ -588,7 +588,7 @@ namespace Vallarex.Arca.PercEng.SqlClr {
 			var evaluator =
 				evaluatorMode == Evaluator.Mode.CumulativeDecrement   ? evaluatorSconto                 :
 				evaluatorMode == Evaluator.Mode.NormalArithmetic      ? evaluatorProvvigione            :
-				evaluatorMode == Evaluator.Mode.CumulativeIncrement   ? evaluatorCumulativeIncrementc   :
+				evaluatorMode == Evaluator.Mode.CumulativeIncrement   ? evaluatorCumulativeIncrement    :
 				throw new ArgumentOutOfRangeException(nameof(mode), $"Unsupported mode: {mode}")
 				;
 
