@@ -260,14 +260,14 @@ namespace Vallarex.Arca.PercEng
 			// The discarded read of Cliente exists only for its side effect of filling
 			// Cd_CFGruppo1..3 and Cd_CFClasse1..3 before they are tested. An empty code skips the
 			// query and yields String.Empty.
-			values[VarNames.ClienteFamiglia]					= new SimpleLazy<string>(() => { var temp = values[VarNames.Cliente].Value; return Cd_CFGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFGruppo1 Where Cd_CFGruppo1 = " + this.Cd_CFGruppo1.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ClienteFamiglia]					= new SimpleLazy<string>(() => { _ = values[VarNames.Cliente].Value; return Cd_CFGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFGruppo1 Where Cd_CFGruppo1 = " + this.Cd_CFGruppo1.ToSqlLiteral())?.Trim() ?? String.Empty; });
 			// The group levels are hierarchical. A second-level row is keyed by both the first and
 			// second codes, and the third level by all three.
-			values[VarNames.ClienteGruppo]						= new SimpleLazy<string>(() => { var temp = values[VarNames.Cliente].Value; return Cd_CFGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFGruppo2 Where Cd_CFGruppo1 = " + this.Cd_CFGruppo1.ToSqlLiteral() + " And " + " Cd_CFGruppo2 = " + this.Cd_CFGruppo2.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ClienteSottoGruppo]					= new SimpleLazy<string>(() => { var temp = values[VarNames.Cliente].Value; return Cd_CFGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFGruppo3 Where Cd_CFGruppo1 = " + this.Cd_CFGruppo1.ToSqlLiteral() + " And " + " Cd_CFGruppo2 = " + this.Cd_CFGruppo2.ToSqlLiteral() + " And " + " Cd_CFGruppo3 = " + this.Cd_CFGruppo3.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ClienteCategoria]					= new SimpleLazy<string>(() => { var temp = values[VarNames.Cliente].Value; return Cd_CFClasse1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFClasse1 Where Cd_CFClasse1 = " + this.Cd_CFClasse1.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ClienteClasse]						= new SimpleLazy<string>(() => { var temp = values[VarNames.Cliente].Value; return Cd_CFClasse2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFClasse2 Where Cd_CFClasse1 = " + this.Cd_CFClasse1.ToSqlLiteral() + " And " + " Cd_CFClasse2 = " + this.Cd_CFClasse2.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ClienteSottoClasse]					= new SimpleLazy<string>(() => { var temp = values[VarNames.Cliente].Value; return Cd_CFClasse3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFClasse3 Where Cd_CFClasse1 = " + this.Cd_CFClasse1.ToSqlLiteral() + " And " + " Cd_CFClasse2 = " + this.Cd_CFClasse2.ToSqlLiteral() + " And " + " Cd_CFClasse3 = " + this.Cd_CFClasse3.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ClienteGruppo]						= new SimpleLazy<string>(() => { _ = values[VarNames.Cliente].Value; return Cd_CFGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFGruppo2 Where Cd_CFGruppo1 = " + this.Cd_CFGruppo1.ToSqlLiteral() + " And " + " Cd_CFGruppo2 = " + this.Cd_CFGruppo2.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ClienteSottoGruppo]					= new SimpleLazy<string>(() => { _ = values[VarNames.Cliente].Value; return Cd_CFGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFGruppo3 Where Cd_CFGruppo1 = " + this.Cd_CFGruppo1.ToSqlLiteral() + " And " + " Cd_CFGruppo2 = " + this.Cd_CFGruppo2.ToSqlLiteral() + " And " + " Cd_CFGruppo3 = " + this.Cd_CFGruppo3.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ClienteCategoria]					= new SimpleLazy<string>(() => { _ = values[VarNames.Cliente].Value; return Cd_CFClasse1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFClasse1 Where Cd_CFClasse1 = " + this.Cd_CFClasse1.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ClienteClasse]						= new SimpleLazy<string>(() => { _ = values[VarNames.Cliente].Value; return Cd_CFClasse2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFClasse2 Where Cd_CFClasse1 = " + this.Cd_CFClasse1.ToSqlLiteral() + " And " + " Cd_CFClasse2 = " + this.Cd_CFClasse2.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ClienteSottoClasse]					= new SimpleLazy<string>(() => { _ = values[VarNames.Cliente].Value; return Cd_CFClasse3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From CFClasse3 Where Cd_CFClasse1 = " + this.Cd_CFClasse1.ToSqlLiteral() + " And " + " Cd_CFClasse2 = " + this.Cd_CFClasse2.ToSqlLiteral() + " And " + " Cd_CFClasse3 = " + this.Cd_CFClasse3.ToSqlLiteral())?.Trim() ?? String.Empty; });
 			// Mirrors Cliente: fills the six item group and class fields as a side effect, with
 			// String.Empty when there is no item or no AR row.
 			values[VarNames.Articolo]							= new SimpleLazy<string>(() => { if (Cd_AR != null) { 
@@ -290,12 +290,12 @@ namespace Vallarex.Arca.PercEng
 				}
 			});
 			// Reads Articolo first only to populate Cd_ARGruppo1..3 and Cd_ARClasse1..3.
-			values[VarNames.ArticoloFamiglia]					= new SimpleLazy<string>(() => { var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARGruppo1 Where Cd_ARGruppo1 = " + this.Cd_ARGruppo1.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ArticoloGruppo]						= new SimpleLazy<string>(() => { var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARGruppo2 Where Cd_ARGruppo1 = " + this.Cd_ARGruppo1.ToSqlLiteral() + " And " + " Cd_ARGruppo2 = " + this.Cd_ARGruppo2.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ArticoloSottoGruppo]				= new SimpleLazy<string>(() => { var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARGruppo3 Where Cd_ARGruppo1 = " + this.Cd_ARGruppo1.ToSqlLiteral() + " And " + " Cd_ARGruppo2 = " + this.Cd_ARGruppo2.ToSqlLiteral() + " And " + " Cd_ARGruppo3 = " + this.Cd_ARGruppo3.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ArticoloCategoria]					= new SimpleLazy<string>(() => { var temp = values[VarNames.Articolo].Value; return Cd_ARClasse1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARClasse1 Where Cd_ARClasse1 = " + this.Cd_ARClasse1.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ArticoloClasse]						= new SimpleLazy<string>(() => { var temp = values[VarNames.Articolo].Value; return Cd_ARClasse2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARClasse2 Where Cd_ARClasse1 = " + this.Cd_ARClasse1.ToSqlLiteral() + " And " + " Cd_ARClasse2 = " + this.Cd_ARClasse2.ToSqlLiteral())?.Trim() ?? String.Empty; });
-			values[VarNames.ArticoloSottoClasse]				= new SimpleLazy<string>(() => { var temp = values[VarNames.Articolo].Value; return Cd_ARClasse3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARClasse3 Where Cd_ARClasse1 = " + this.Cd_ARClasse1.ToSqlLiteral() + " And " + " Cd_ARClasse2 = " + this.Cd_ARClasse2.ToSqlLiteral() + " And " + " Cd_ARClasse3 = " + this.Cd_ARClasse3.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ArticoloFamiglia]					= new SimpleLazy<string>(() => { _ = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARGruppo1 Where Cd_ARGruppo1 = " + this.Cd_ARGruppo1.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ArticoloGruppo]						= new SimpleLazy<string>(() => { _ = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARGruppo2 Where Cd_ARGruppo1 = " + this.Cd_ARGruppo1.ToSqlLiteral() + " And " + " Cd_ARGruppo2 = " + this.Cd_ARGruppo2.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ArticoloSottoGruppo]				= new SimpleLazy<string>(() => { _ = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARGruppo3 Where Cd_ARGruppo1 = " + this.Cd_ARGruppo1.ToSqlLiteral() + " And " + " Cd_ARGruppo2 = " + this.Cd_ARGruppo2.ToSqlLiteral() + " And " + " Cd_ARGruppo3 = " + this.Cd_ARGruppo3.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ArticoloCategoria]					= new SimpleLazy<string>(() => { _ = values[VarNames.Articolo].Value; return Cd_ARClasse1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARClasse1 Where Cd_ARClasse1 = " + this.Cd_ARClasse1.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ArticoloClasse]						= new SimpleLazy<string>(() => { _ = values[VarNames.Articolo].Value; return Cd_ARClasse2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARClasse2 Where Cd_ARClasse1 = " + this.Cd_ARClasse1.ToSqlLiteral() + " And " + " Cd_ARClasse2 = " + this.Cd_ARClasse2.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.ArticoloSottoClasse]				= new SimpleLazy<string>(() => { _ = values[VarNames.Articolo].Value; return Cd_ARClasse3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From ARClasse3 Where Cd_ARClasse1 = " + this.Cd_ARClasse1.ToSqlLiteral() + " And " + " Cd_ARClasse2 = " + this.Cd_ARClasse2.ToSqlLiteral() + " And " + " Cd_ARClasse3 = " + this.Cd_ARClasse3.ToSqlLiteral())?.Trim() ?? String.Empty; });
 			
 			// No payment code means String.Empty without a query; a code with no row also yields
 			// String.Empty.
@@ -329,23 +329,23 @@ namespace Vallarex.Arca.PercEng
 			// Price list chain: Listino needs Cd_LS, set by ListinoRevisione. That needs
 			// Id_LSRevisione, set by ListinoArticolo. That may need Id_LSArticolo, set by
 			// ListinoScaglione. Reading Listino alone therefore resolves the whole chain.
-			values[VarNames.Listino]							= new SimpleLazy<string>(() => { var temp = values[VarNames.ListinoRevisione].Value; return Cd_LS == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From LS Where Cd_LS = " + this.Cd_LS.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.Listino]							= new SimpleLazy<string>(() => { _ = values[VarNames.ListinoRevisione].Value; return Cd_LS == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From LS Where Cd_LS = " + this.Cd_LS.ToSqlLiteral())?.Trim() ?? String.Empty; });
 
 			// Reads ListinoArticolo first so Id_LSRevisione is set. 0 is the "no revision" marker
 			// and then Cd_LS becomes String.Empty. Cd_LS is stored untrimmed.
-			values[VarNames.ListinoRevisione]					= new SimpleLazy<string>(() => { var temp = values[VarNames.ListinoArticolo].Value; if (Id_LSRevisione != 0) { var row = this.sqlConn.Value.ExecTuple<string, string>("Select " + this.colName + ", Cd_LS From LSRevisione Where Id_LSRevisione = " + this.Id_LSRevisione.ToSqlLiteral());  this.Cd_LS = row?.Item2 ?? String.Empty; return row?.Item1?.Trim() ?? String.Empty; } else { this.Cd_LS = String.Empty; return String.Empty; } });
+			values[VarNames.ListinoRevisione]					= new SimpleLazy<string>(() => { _ = values[VarNames.ListinoArticolo].Value; if (Id_LSRevisione != 0) { var row = this.sqlConn.Value.ExecTuple<string, string>("Select " + this.colName + ", Cd_LS From LSRevisione Where Id_LSRevisione = " + this.Id_LSRevisione.ToSqlLiteral());  this.Cd_LS = row?.Item2 ?? String.Empty; return row?.Item1?.Trim() ?? String.Empty; } else { this.Cd_LS = String.Empty; return String.Empty; } });
 			// The price break is only consulted when no price list article id was passed in.
 			// Otherwise the given id is used as is. A missing row or revision sets Id_LSRevisione
 			// to 0.
-			values[VarNames.ListinoArticolo]					= new SimpleLazy<string>(() => { if (Id_LSArticolo == null) { var temp = values[VarNames.ListinoScaglione].Value; } if (Id_LSArticolo != 0) { var row = this.sqlConn.Value.ExecTuple<string, int?>("Select " + this.colName + ", Id_LSRevisione From LSArticolo Where Id_LSArticolo = " + this.Id_LSArticolo.ToSqlLiteral());  this.Id_LSRevisione = row?.Item2 ?? 0; return row?.Item1?.Trim() ?? String.Empty; } else { this.Id_LSRevisione = 0; return String.Empty; } });
-			// The ?? keeps an explicitly given Id_LSArticolo and only fills it from the price
+			values[VarNames.ListinoArticolo]					= new SimpleLazy<string>(() => { if (Id_LSArticolo == null) { _ = values[VarNames.ListinoScaglione].Value; } if (Id_LSArticolo != 0) { var row = this.sqlConn.Value.ExecTuple<string, int?>("Select " + this.colName + ", Id_LSRevisione From LSArticolo Where Id_LSArticolo = " + this.Id_LSArticolo.ToSqlLiteral());  this.Id_LSRevisione = row?.Item2 ?? 0; return row?.Item1?.Trim() ?? String.Empty; } else { this.Id_LSRevisione = 0; return String.Empty; } });
+			// The ??= keeps an explicitly given Id_LSArticolo and only fills it from the price
 			// break row when it was null. Without a price break it becomes 0, which
-			// ListinoArticolo reads as "none". temp is never used; only the assignment matters.
-			values[VarNames.ListinoScaglione]					= new SimpleLazy<string>(() => { if (Id_LSScaglione != null) { var row = this.sqlConn.Value.ExecTuple<string, int?>("Select " + this.colName + ", Id_LSArticolo From LSScaglione Where Id_LSScaglione = " + this.Id_LSScaglione.ToSqlLiteral()); var temp = this.Id_LSArticolo ?? (int)(this.Id_LSArticolo = row?.Item2 ?? 0); return row?.Item1?.Trim() ?? String.Empty; } else { var temp = Id_LSArticolo ?? (int)(this.Id_LSArticolo = 0); return String.Empty; } });
+			// ListinoArticolo reads as "none".
+			values[VarNames.ListinoScaglione]					= new SimpleLazy<string>(() => { if (Id_LSScaglione != null) { var row = this.sqlConn.Value.ExecTuple<string, int?>("Select " + this.colName + ", Id_LSArticolo From LSScaglione Where Id_LSScaglione = " + this.Id_LSScaglione.ToSqlLiteral()); this.Id_LSArticolo ??= row?.Item2 ?? 0; return row?.Item1?.Trim() ?? String.Empty; } else { this.Id_LSArticolo ??= 0; return String.Empty; } });
 
 			// Evaluates SottoCommessa first so Cd_DOCommessa is known. The parent job is reached
 			// only through the sub-job.
-			values[VarNames.Commessa]							= new SimpleLazy<string>(() => { var temp = values[VarNames.SottoCommessa].Value; return Cd_DOCommessa == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From DOCommessa Where Cd_DOCommessa = " + this.Cd_DOCommessa.ToSqlLiteral())?.Trim() ?? String.Empty; });
+			values[VarNames.Commessa]							= new SimpleLazy<string>(() => { _ = values[VarNames.SottoCommessa].Value; return Cd_DOCommessa == "" ? String.Empty : sqlConn.Value.ExecScalar<string>("Select " + colName + " From DOCommessa Where Cd_DOCommessa = " + this.Cd_DOCommessa.ToSqlLiteral())?.Trim() ?? String.Empty; });
 			// Sets Cd_DOCommessa untrimmed from the sub-job row, or String.Empty when there is no
 			// sub-job or no row.
 			values[VarNames.SottoCommessa]						= new SimpleLazy<string>(() => { if (Cd_DOSottoCommessa != null) { var row = this.sqlConn.Value.ExecTuple<string, string>("Select " + this.colName + ", Cd_DOCommessa From DOSottoCommessa Where Cd_DOSottoCommessa = " + this.Cd_DOSottoCommessa.ToSqlLiteral()); this.Cd_DOCommessa = row?.Item2 ?? String.Empty; return row?.Item1?.Trim() ?? String.Empty; } else { this.Cd_DOCommessa = String.Empty; return String.Empty; } });
@@ -358,7 +358,7 @@ namespace Vallarex.Arca.PercEng
 
 			// Promotion variables return String.Empty when promotions are disabled or the subject
 			// code is missing. Articolo is read first to fill the item group codes.
-			values[VarNames.Cliente_ArticoloFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_CF == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.Cliente_ArticoloFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_CF == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -370,7 +370,7 @@ namespace Vallarex.Arca.PercEng
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
 			// Same as the family lookup, one level deeper: matches family and group codes with no
 			// subgroup.
-			values[VarNames.Cliente_ArticoloGruppo]				= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_CF == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.Cliente_ArticoloGruppo]				= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_CF == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -380,7 +380,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_ARGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
-			values[VarNames.Cliente_ArticoloSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_CF == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Cliente_ArticoloSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_CF == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFARGruppo  
 					Where Tipo & 1 <> 0 And  
@@ -393,7 +393,7 @@ namespace Vallarex.Arca.PercEng
 
 			// Agent promotions come from LSScAgenteARGruppo and, unlike the customer tables, are
 			// not filtered on Tipo.
-			values[VarNames.Agente1_ArticoloFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente1 == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Agente1_ArticoloFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente1 == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @"  
 					From LSScAgenteARGruppo  
 					Where Cd_Agente    = " + Cd_Agente1.ToSqlLiteral() + @" And  
@@ -402,7 +402,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_ARGruppo3 Is Null                         And  
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData  
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
-			values[VarNames.Agente1_ArticoloGruppo]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente1 == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Agente1_ArticoloGruppo]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente1 == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @"  
 					From LSScAgenteARGruppo  
 					Where Cd_Agente    = " + Cd_Agente1.ToSqlLiteral() + @" And  
@@ -411,7 +411,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_ARGruppo3 Is Null                         And  
 					" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData  
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
-			values[VarNames.Agente1_ArticoloSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente1 == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Agente1_ArticoloSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente1 == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" From LSScAgenteARGruppo  
 					Where Cd_Agente    = " + Cd_Agente1.ToSqlLiteral() + @" And  
 							Cd_ARGruppo1 = " + Cd_ARGruppo1.ToSqlLiteral() + @" And  
@@ -420,7 +420,7 @@ namespace Vallarex.Arca.PercEng
 					" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData  
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
 
-			values[VarNames.Agente2_ArticoloFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente2 == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Agente2_ArticoloFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente2 == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @"  
 					From LSScAgenteARGruppo  
 					Where Cd_Agente    = " + Cd_Agente2.ToSqlLiteral() + @" And  
@@ -428,7 +428,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_ARGruppo2 Is Null                         And  
 							Cd_ARGruppo3 Is Null                         And " + DataPromozione.ToSqlLiteral() + @" Between DaData And AData  
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
-			values[VarNames.Agente2_ArticoloGruppo]				= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente2 == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Agente2_ArticoloGruppo]				= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente2 == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" From LSScAgenteARGruppo  
 					Where Cd_Agente    = " + Cd_Agente2.ToSqlLiteral() + @" And  
 							Cd_ARGruppo1 = " + Cd_ARGruppo1.ToSqlLiteral() + @" And  
@@ -436,7 +436,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_ARGruppo3 Is Null                         And  
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData  
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
-			values[VarNames.Agente2_ArticoloSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente2 == null) return String.Empty; var temp = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Agente2_ArticoloSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_Agente2 == null) return String.Empty; _ = values[VarNames.Articolo].Value; return Cd_ARGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @"  
 					From LSScAgenteARGruppo  
 					Where Cd_Agente    = " + Cd_Agente2.ToSqlLiteral() + @" And 
@@ -474,7 +474,7 @@ namespace Vallarex.Arca.PercEng
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
 			// Cd_CF Is Null keeps customer-group promotions apart from per-customer ones. Cliente
 			// is read first to fill Cd_CFGruppo1..3.
-			values[VarNames.Articolo_ClienteFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_AR == null) return String.Empty; var temp = values[VarNames.Cliente].Value; return Cd_CFGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Articolo_ClienteFamiglia]			= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_AR == null) return String.Empty; _ = values[VarNames.Cliente].Value; return Cd_CFGruppo1 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @"  
 					From LSScARCFGruppo   
 					Where Tipo & 1 <> 0 And 
@@ -485,7 +485,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And   
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData   
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
-			values[VarNames.Articolo_ClienteGruppo]				= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_AR == null) return String.Empty; var temp = values[VarNames.Cliente].Value; return Cd_CFGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Articolo_ClienteGruppo]				= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_AR == null) return String.Empty; _ = values[VarNames.Cliente].Value; return Cd_CFGruppo2 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @"  
 					From LSScARCFGruppo   
 					Where Tipo & 1 <> 0 And   
@@ -496,7 +496,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And  
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; });
-			values[VarNames.Articolo_ClienteSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_AR == null) return String.Empty; var temp = values[VarNames.Cliente].Value; return Cd_CFGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.Articolo_ClienteSottogruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; if (Cd_AR == null) return String.Empty; _ = values[VarNames.Cliente].Value; return Cd_CFGruppo3 == "" ? String.Empty : sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @"  
 					From LSScARCFGruppo Where Tipo & 1 <> 0 And 
 						Cd_AR        = " + Cd_AR.ToSqlLiteral() + @" And   
@@ -509,7 +509,7 @@ namespace Vallarex.Arca.PercEng
 
 			// Group-to-group promotions. The item level is fixed by which item columns are null,
 			// and "ClienteTutti" means all customer group columns are null.
-			values[VarNames.ArticoloFamiglia_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value;  if (Cd_ARGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.ArticoloFamiglia_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value;  if (Cd_ARGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -523,7 +523,7 @@ namespace Vallarex.Arca.PercEng
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
 			// Both Articolo and Cliente are read so that item and customer group codes are
 			// populated before the query is built.
-			values[VarNames.ArticoloFamiglia_ClienteFamiglia]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.ArticoloFamiglia_ClienteFamiglia]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -535,7 +535,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloFamiglia_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@"
+			values[VarNames.ArticoloFamiglia_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@"
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -547,7 +547,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloFamiglia_ClienteSottogruppo]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloFamiglia_ClienteSottogruppo]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value; if (Cd_ARGruppo1 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -560,7 +560,7 @@ namespace Vallarex.Arca.PercEng
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
 
-			values[VarNames.ArticoloGruppo_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; if (Cd_ARGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteTutti]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; if (Cd_ARGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -572,7 +572,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloGruppo_ClienteFamiglia]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo2 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteFamiglia]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value; if (Cd_ARGruppo2 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -584,7 +584,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloGruppo_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value;  var temp2 = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteGruppo]		= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value;  _ = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -596,7 +596,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloGruppo_ClienteSottogruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloGruppo_ClienteSottogruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value;  if (Cd_ARGruppo2 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -609,7 +609,7 @@ namespace Vallarex.Arca.PercEng
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
 
-			values[VarNames.ArticoloSottogruppo_ClienteTutti]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; if (Cd_ARGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteTutti]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; if (Cd_ARGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -621,7 +621,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloSottogruppo_ClienteFamiglia]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteFamiglia]= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo1 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -633,7 +633,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloSottogruppo_ClienteGruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteGruppo]	= new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo2 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -645,7 +645,7 @@ namespace Vallarex.Arca.PercEng
 							Cd_CFGruppo3 Is Null                         And 
 							" + DataPromozione.ToSqlLiteral() + @" Between DaData And AData 
 					Order By DateDiff(day, DaData, AData)")?.Trim() ?? String.Empty; } else { return String.Empty; } });
-			values[VarNames.ArticoloSottogruppo_ClienteSottogruppo] = new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; var temp = values[VarNames.Articolo].Value; var temp2 = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
+			values[VarNames.ArticoloSottogruppo_ClienteSottogruppo] = new SimpleLazy<string>(() => { if (!this.usePromo) return String.Empty; _ = values[VarNames.Articolo].Value; _ = values[VarNames.Cliente].Value; if (Cd_ARGruppo3 != "" && Cd_CFGruppo3 != "") { return sqlConn.Value.ExecScalar<string>(@" 
 					Select Top 1 " + colName + @" 
 					From LSScCFGruppoARGruppo 
 					Where Tipo & 1 <> 0 And 
@@ -720,17 +720,17 @@ namespace Vallarex.Arca.PercEng
 		/// Values equal to String.Empty are skipped unless excludeEmptyVars is false.
 		/// </summary>
 		public StringBuilder DumpAllValues(bool excludeEmptyVars = true) {
-			var temp = new StringBuilder();
+			var dump = new StringBuilder();
 			foreach (var item in Enum.GetValues(typeof(VarNames)).Cast<VarNames>()) {
 				if (this.IsVarValid(item)) {
 					var valore = this.values[item].Value;
 					if (!(valore == String.Empty && excludeEmptyVars)) {
 						// Each line has the form "Name => value", in enum declaration order.
-						temp.AppendLine(String.Format("{0} => {1}", item, valore));
+						dump.AppendLine(String.Format("{0} => {1}", item, valore));
 					}
 				}
 			}
-			return temp;
+			return dump;
 		}
 
 	

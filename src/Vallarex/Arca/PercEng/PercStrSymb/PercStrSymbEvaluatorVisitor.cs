@@ -88,7 +88,7 @@ namespace Vallarex.Arca.PercEng.PercStrSymb
                             // fail; a right side that already carries a sign is appended without
                             // an extra "+".
                             var firstRight = right[0];
-                            var hasSign = firstRight == '+' || firstRight == '-' ? true : false;
+                            var hasSign = firstRight == '+' || firstRight == '-';
                             return hasSign ? left + right : left + "+" + right;
                         }
                     case "-":
